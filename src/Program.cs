@@ -200,9 +200,9 @@ class Updater
             Log("ERROR: extraction failed: " + ex.Message + " - rolling back");
             // Each backed-up file is copied back to the same relative path under appDir; a failing
             // copy is logged and the rest continue.
-            foreach (string file in Directory.GetFiles(backupDir!, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(backupDir, "*", SearchOption.AllDirectories))
             {
-                string rel = Path.GetRelativePath(backupDir!, file);
+                string rel = Path.GetRelativePath(backupDir, file);
                 try { File.Copy(file, Path.Combine(appDir, rel), overwrite: true); }
                 catch (Exception ex2) { Log("rollback: " + rel + ": " + ex2.Message); }
             }
