@@ -33,13 +33,11 @@ public class UpdaterTests
         return path;
     }
 
-    /// <summary>Writes an executable app.sh into the app folder that records its arguments and folder in ran.txt.</summary>
+    /// <summary>Copies the stand-in app (stubs/app/app.sh) into the app folder; returns the started.txt it writes when started.</summary>
     static string Script(string app)
     {
-        string exe = Path.Combine(app, "app.sh");
-        File.WriteAllText(exe, "#!/bin/sh\necho \"$* $(pwd)\" >> \"$(dirname \"$0\")/ran.txt\"\n");
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return Path.Combine(app, "ran.txt");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "app.sh"), Path.Combine(app, "app.sh"));
+        return Path.Combine(app, "started.txt");
     }
 
     [Fact]
@@ -162,6 +160,6 @@ public class UpdaterTests
 
         Assert.Equal(0, Run("--package", Zip("a.txt"), "--appdir", app, "--exe", "app.sh", "--relaunch").Code);
         Thread.Sleep(1000);
-        Assert.Equal("--post-update " + app + "\n", File.ReadAllText(ran));
+        Assert.Equal("args: --post-update | folder: " + app + "\n", File.ReadAllText(ran));
     }
 }
